@@ -361,7 +361,7 @@ namespace ELVALIX.DBS.Setup
 
             public static string Slashify(string directory)
             {
-                return !directory.EndsWith("\\") ? directory + "\\" : directory;
+                return !directory.EndsWith(Path.DirectorySeparatorChar.ToString()) ? directory + Path.DirectorySeparatorChar : directory;
             }
 
             public static bool DirectoryExists(string directory)
@@ -407,13 +407,13 @@ namespace ELVALIX.DBS.Setup
             }
 
             /// <summary>
-            /// Always returns a path with a trailing backslash. At a root, GetDirectoryName returns
+            /// Always returns a path with a trailing separator. At a root, GetDirectoryName returns
             /// null and Slashify then throws.
             /// </summary>
             public static string GetParentDirectory(string path)
             {
-                // If path ends with \ we remove it because it confuses GetDirectoryName.
-                path = path.EndsWith("\\") ? path.Substring(0, path.Length - 1) : path;
+                // If path ends with a separator we remove it because it confuses GetDirectoryName.
+                path = path.EndsWith(Path.DirectorySeparatorChar.ToString()) ? path.Substring(0, path.Length - 1) : path;
                 return Slashify(Path.GetDirectoryName(path));
             }
 
@@ -773,7 +773,7 @@ namespace ELVALIX.DBS.Setup
             /// </summary>
             public static void Initialize()
             {
-                var applicationRootUri = "https://updates.example/setup/";
+                var applicationRootUri = Properties.Settings.Default.ApplicationRootUri;
                 Uris.Root = new Uri(applicationRootUri).AbsoluteUri;
                 Uris.SetupManifest =
                     Uris.Create(applicationRootUri, Files.SetupManifestName).AbsoluteUri;

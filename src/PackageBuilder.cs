@@ -62,7 +62,7 @@ namespace ELVALIX.DBS.Setup
             var version = GetVersionFromAppSettingsFile(inputDirectory);
 
             // Create application directory
-            var applicationDirectory = Utils.IO.Combine(outputDirectory, "application\\");
+            var applicationDirectory = Utils.IO.Combine(outputDirectory, "application" + Path.DirectorySeparatorChar);
 
             // Add setup.exe
             Utils.IO.Copy(setup, Utils.IO.Combine(applicationDirectory, Utils.Files.SetupName));
@@ -70,7 +70,7 @@ namespace ELVALIX.DBS.Setup
             // Add application files
             foreach (var inputFile in Utils.IO.GetFiles(inputDirectory))
             {
-                // Valid because inputDirectory is absolute and ends with a backslash, so the
+                // Valid because inputDirectory is absolute and ends with a separator, so the
                 // remainder is a clean relative path.
                 var relativeFile = inputFile.Remove(0, inputDirectory.Length);
                 var outputFile = Utils.IO.Combine(applicationDirectory, relativeFile);

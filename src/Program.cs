@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using ELVALIX.DBS.Setup.Tasks;
 using static ELVALIX.DBS.Setup.Utils;
+using Process = System.Diagnostics.Process;
 using ELVALIX.DBS.Setup.Views;
 
 namespace ELVALIX.DBS.Setup
@@ -158,9 +159,9 @@ namespace ELVALIX.DBS.Setup
                     {
                         try
                         {
-                            // Passing false makes the uninstall not limited to probing for a
-                            // ClickOnce install.
-                            new UninstallTask(probeOnlyClickOnce: false).Execute(ConsoleFeedback);
+                            // Passing false keeps the user data folder; the rest of the
+                            // installation is removed.
+                            new UninstallTask(deleteUserData: false).Execute(ConsoleFeedback);
                         }
                         catch (Exception ex)
                         {

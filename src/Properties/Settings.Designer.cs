@@ -13,5 +13,14 @@ namespace ELVALIX.DBS.Setup.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example/setup/")]
+        public string ApplicationRootUri {
+            get {
+                return ((string)(this["ApplicationRootUri"]));
+            }
+        }
     }
 }

@@ -277,7 +277,7 @@ namespace ELVALIX.DBS.Setup.Tasks
         /// <summary>
         /// Loops until no process runs the application exe. The first hit only waits 500 ms and
         /// retries silently; after that, GUI setup asks the user to retry or cancel, and silent
-        /// setup exits with CabasIsRunning.
+        /// setup exits with FendevelIsRunning.
         /// </summary>
         protected void VerifyCabasIsNotRunning()
         {
@@ -329,7 +329,7 @@ namespace ELVALIX.DBS.Setup.Tasks
                     }
                     else
                     {
-                        Utils.ProcessExitStatus = Utils.ExitStatus.CabasIsRunning;
+                        Utils.ProcessExitStatus = Utils.ExitStatus.FendevelIsRunning;
 
                         Utils.Exit();
                     }
