@@ -105,6 +105,8 @@ namespace ELVALIX.DBS.Setup.Tests
 
         protected PackageServer Server;
 
+        private static Control _ui;
+
         private Shell _shell;
 
         protected string Package
@@ -192,13 +194,13 @@ namespace ELVALIX.DBS.Setup.Tests
         /// </summary>
         protected void Wizard(params string[] arguments)
         {
-            var args = Start(arguments);
+            var args = StartAt(Server != null ? Server.Uri : "http://127.0.0.1:" + PackageServer.FreePort() + "/", arguments);
             const string framework = @"HKEY_LOCAL_MACHINE\software\microsoft\net framework setup\ndp\v4\full";
             Microsoft.Win32.Registry.SetValue(framework, "Version", "4.8.04084");
             Microsoft.Win32.Registry.SetValue(framework, "Release", 528040);
 
             var shown = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            UiThread().Invoke((Action)(() =>
             {
                 _shell = new Shell();
                 _shell.Shown += (s, e) =>
@@ -206,12 +208,34 @@ namespace ELVALIX.DBS.Setup.Tests
                     _shell.Run(args);
                     shown.Set();
                 };
-                Application.Run(_shell);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
+                _shell.Show();
+            }));
             Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        /// <summary>
+        /// One UI thread serves every test: Mono's WinForms marshals to the first thread that
+        /// created a control for as long as the process lives.
+        /// </summary>
+        private static Control UiThread()
+        {
+            if (_ui == null)
+            {
+                var ready = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    _ui = new Control();
+                    _ui.CreateControl();
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                ready.Wait();
+            }
+
+            return _ui;
         }
 
         protected T Ui<T>(Func<T> function)
@@ -258,7 +282,7 @@ namespace ELVALIX.DBS.Setup.Tests
                 Thread.Sleep(50);
             }
 
-            throw new TimeoutException(typeof(T).Name);
+            throw new TimeoutException(typeof(T).Name + " not shown: " + Ui(() => string.Join(", ", Find<Panel>(_shell, "contentPanel").Controls.Cast<Control>().SelectMany(x => x.Controls.Cast<Control>().Select(y => x.Name + "." + y.Name + "=" + y.Text)))));
         }
 
         /// <summary>
