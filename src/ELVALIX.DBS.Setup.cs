@@ -291,8 +291,11 @@ namespace ELVALIX.DBS.Setup
                                     System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu),
                                     ApplicationName);
 
-                Desktop = machineGlobalSetup
-                              ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory)
+                // Mono names no all-users desktop (an empty path); the user's desktop stands in.
+                var commonDesktop = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
+
+                Desktop = machineGlobalSetup && commonDesktop.Length > 0
+                              ? commonDesktop
                               : System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory);
             }
 

@@ -92,6 +92,31 @@ namespace ELVALIX.DBS.Setup.Tests
         }
 
         [Fact]
+        public void StatelessInstallsLeaveNoTraceAndMachineGlobalOnesAreFound()
+        {
+            Serve(Input("1.2.3", "a.txt", "alpha"));
+            var stateless = Path.Combine(Work, "stateless");
+            var args = Start("-stateless", "-install", stateless);
+            Run(new InstallTask(args[1], createDesktopShortcut: true));
+
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(stateless, "a.txt")));
+            Assert.Null(Utils.Directories.GetInstallationDirectory());
+            Assert.False(File.Exists(Path.Combine(Utils.Directories.Desktop, "DBS.lnk")));
+
+            var machine = Path.Combine(Work, "machine");
+            args = Start("-machineglobal", "-install", machine);
+            Run(new InstallTask(args[1], createDesktopShortcut: true));
+            Assert.Contains("-machineglobal", Utils.Registry.GetValue(Utils.Registry.UninstallDirectory, "UninstallString"));
+
+            // A later run without -machineglobal finds the machine-wide installation.
+            Start("-uninstall");
+            Assert.True(Utils.Options.MachineGlobalSetup);
+            Run(new UninstallTask(deleteUserData: false));
+            Assert.False(Directory.Exists(machine));
+            Assert.False(File.Exists(Path.Combine(Utils.Directories.Desktop, "DBS.lnk")));
+        }
+
+        [Fact]
         public void SetupOfAnotherHashIsRefused()
         {
             Serve(Input("1.2.3"));

@@ -45,7 +45,13 @@ namespace ELVALIX.DBS.Setup.Views
         private void commandButton_Click(object sender, EventArgs e)
         {
             // Start runs the installed application; ShowLog opens the log with its usual program.
-            Utils.Process.Start(_command == Command.Start ? Utils.Files.GetExe() : Utils.Files.Log);
+            // A cancelled task logs nothing, so there may be no log to open.
+            var file = _command == Command.Start ? Utils.Files.GetExe() : Utils.Files.Log;
+
+            if (Utils.IO.FileExists(file))
+            {
+                Utils.Process.Start(file);
+            }
         }
 
         private void closeButton_Click(object sender, EventArgs e)
