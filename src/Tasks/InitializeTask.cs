@@ -27,7 +27,8 @@ namespace ELVALIX.DBS.Setup.Tasks
         /// </summary>
         public static void VerifySetupVersion(ArgsCollection args)
         {
-            var manifest = XElement.Parse(Utils.IO.CreateWebClient().DownloadString(new Uri(Utils.Uris.SetupManifest)));
+            var client = Utils.IO.CreateWebClient();
+            var manifest = XElement.Parse(client.DownloadString(new Uri(Utils.Uris.SetupManifest)));
             var name = manifest.Element("Name").Value;
             var hash = manifest.Element("Hash").Value;
 
@@ -37,11 +38,7 @@ namespace ELVALIX.DBS.Setup.Tasks
             }
 
             var setupFile = Utils.IO.Combine(Utils.IO.GetTempDirectory(), name);
-
-            using (var client = Utils.IO.CreateWebClient())
-            {
-                client.DownloadFile(Utils.Uris.Create(Utils.Uris.Root, name), setupFile);
-            }
+            client.DownloadFile(Utils.Uris.Create(Utils.Uris.Root, name), setupFile);
 
             if (hash != Utils.IO.GetHash(setupFile))
             {
