@@ -67,6 +67,12 @@ namespace ELVALIX.DBS.Setup
             // Add setup.exe
             Utils.IO.Copy(setup, Utils.IO.Combine(applicationDirectory, Utils.Files.SetupName));
 
+            // Add its configuration when it has one, so the installed setup.exe asks the same server
+            if (Utils.IO.FileExists(setup + ".config"))
+            {
+                Utils.IO.Copy(setup + ".config", Utils.IO.Combine(applicationDirectory, Utils.Files.SetupName + ".config"));
+            }
+
             // Add application files
             foreach (var inputFile in Utils.IO.GetFiles(inputDirectory))
             {

@@ -198,7 +198,39 @@ namespace ELVALIX.DBS.Setup.Tests
             Assert.Contains("Valid options are setup.exe build", Program("-nolanguage", "-build", "x").Item2);
         }
 
+        [Fact]
+        public void TheSetupCopiesAskTheServerOfTheSetupThatMadeThem()
+        {
+            Server = new PackageServer(Package);
+            var builder = Path.Combine(Work, "builder", "setup.exe");
+            var other = Path.Combine(Work, "other", "setup.exe");
+            foreach (var setup in new[] { builder, other })
+            {
+                Utils.IO.Copy(typeof(Utils).Assembly.Location, setup);
+                File.WriteAllText(setup + ".config", File.ReadAllText(typeof(Utils).Assembly.Location + ".config").Replace("https://updates.example/setup/", Server.Uri));
+            }
+
+            // A setup that differs from the served one runs the served one in its place.
+            File.AppendAllText(other, "x");
+            var installation = Path.Combine(Work, "installed");
+            Assert.Equal(0, ProgramAt(builder, "-build", Input("1.2.3", "a.txt", "alpha"), Package).Item1);
+            Assert.Equal(0, ProgramAt(other, "-install", installation).Item1);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(installation, "a.txt")));
+
+            ProgramAt(builder, "-build", Input("1.2.4", "a.txt", "gamma"), Package);
+            Assert.Equal(0, ProgramAt(Path.Combine(installation, "setup.exe"), "-update").Item1);
+            Assert.Equal("gamma", File.ReadAllText(Path.Combine(installation, "a.txt")));
+
+            // The served setup ran from the temp folder, which took the Start-menu folder.
+            Utils.IO.DeleteDirectory(Path.Combine(Path.GetTempPath(), "DBS"));
+        }
+
         private static Tuple<int, string> Program(params string[] args)
+        {
+            return ProgramAt(typeof(Utils).Assembly.Location, args);
+        }
+
+        private static Tuple<int, string> ProgramAt(string exe, params string[] args)
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "setup")))
@@ -211,7 +243,7 @@ namespace ELVALIX.DBS.Setup.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            start.EnvironmentVariables["SETUP_EXE"] = typeof(Utils).Assembly.Location;
+            start.EnvironmentVariables["SETUP_EXE"] = exe;
 
             using (var process = System.Diagnostics.Process.Start(start))
             {

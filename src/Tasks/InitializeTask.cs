@@ -45,6 +45,14 @@ namespace ELVALIX.DBS.Setup.Tasks
                 throw new Exception(string.Format(Resources.DeployTask_DeployApplication__FileSignatureFailure, name));
             }
 
+            // The downloaded setup takes this one's configuration, and so asks the same server.
+            var configuration = Assembly.GetExecutingAssembly().Location + ".config";
+
+            if (Utils.IO.FileExists(configuration))
+            {
+                Utils.IO.Copy(configuration, setupFile + ".config", true);
+            }
+
             Utils.Exit((Utils.ExitStatus)Utils.Process.StartAndWait(setupFile, false, Utils.Options.AppendOptions(args)));
         }
 
