@@ -676,7 +676,7 @@ namespace ELVALIX.DBS.Setup
 
             /// <summary>
             /// Opens each key read-only and returns null when any segment is missing. Intermediate
-            /// keys are not disposed.
+            /// keys are disposed once their child is open; the caller disposes the returned key.
             /// </summary>
             private static RegistryKey GetKey(string key, RegistryKey baseKey)
             {
@@ -685,7 +685,14 @@ namespace ELVALIX.DBS.Setup
 
                 foreach (var subkey in subkeys)
                 {
+                    var parentKey = targetKey;
                     targetKey = targetKey.OpenSubKey(subkey);
+
+                    if (parentKey != baseKey)
+                    {
+                        parentKey.Dispose();
+                    }
+
                     if (targetKey == null)
                     {
                         break;
@@ -697,10 +704,11 @@ namespace ELVALIX.DBS.Setup
 
             private static string GetValue(string key, string name, RegistryKey baseKey)
             {
-                var targetKey = GetKey(key, baseKey);
-                // A missing key gives null, but a missing value inside an existing key throws
-                // NullReferenceException from ToString.
-                return targetKey == null ? null : targetKey.GetValue(name).ToString();
+                using (var targetKey = GetKey(key, baseKey))
+                {
+                    // A missing key, or a missing value inside an existing key, gives null.
+                    return targetKey == null ? null : targetKey.GetValue(name)?.ToString();
+                }
             }
 
             public static string GetValue(string key, string name)
@@ -712,16 +720,24 @@ namespace ELVALIX.DBS.Setup
 
             public static void SetValue(string key, string name, object value)
             {
-                var targetKey = Options.MachineGlobalSetup ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+                var baseKey = Options.MachineGlobalSetup ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+                var targetKey = baseKey;
 
                 // CreateSubKey opens or creates every segment, so the full path exists before the
-                // value is written.
+                // value is written. Each opened key is disposed once its child is open.
                 foreach (var subkey in key.Split('\\'))
                 {
+                    var parentKey = targetKey;
                     targetKey = targetKey.CreateSubKey(subkey);
+
+                    if (parentKey != baseKey)
+                    {
+                        parentKey.Dispose();
+                    }
                 }
 
                 targetKey.SetValue(name, value);
+                targetKey.Dispose();
             }
 
             /// <summary>

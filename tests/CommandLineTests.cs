@@ -52,6 +52,8 @@ namespace ELVALIX.DBS.Setup.Tests
         public void InstallDeploysMigratesLinksAndRegisters()
         {
             Serve(Input("1.2.3", "a.txt", "alpha", Sub, "beta"));
+            // A leftover uninstall key without InstallLocation counts as no installation.
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\DBS").SetValue("DisplayName", "DBS");
             var args = Start("-install");
             Utils.IO.Write(Utils.IO.Combine(Work, "placeholder"), "");
             Utils.IO.Copy(Utils.IO.Combine(Work, "placeholder"), Utils.Files.OldSettings, true);
