@@ -91,7 +91,7 @@ namespace ELVALIX.DBS.Setup
             }
 
 
-            // Exit is requested only when at least one warning was collected, and only after the
+            // The setup exits only when at least one warning was collected, and only after the
             // user closes the message box.
             if (messages.Length > 0)
             {
@@ -101,7 +101,7 @@ namespace ELVALIX.DBS.Setup
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Asterisk);
 
-                Application.Exit();
+                Utils.Exit();
             }
         }
 

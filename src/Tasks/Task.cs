@@ -53,8 +53,20 @@ namespace ELVALIX.DBS.Setup.Tasks
                 return;
             }
 
+            // On the pool, an exception that TaskFailed itself throws would end the process; it is
+            // added to the log instead.
             ThreadPool
-                .QueueUserWorkItem(state => workItem.Invoke());
+                .QueueUserWorkItem(state =>
+                                   {
+                                       try
+                                       {
+                                           workItem.Invoke();
+                                       }
+                                       catch (Exception exception)
+                                       {
+                                           Utils.LogAppend(exception.ToString());
+                                       }
+                                   });
         }
 
         public void Execute(Action<Progress> progressChanged)
