@@ -289,7 +289,9 @@ namespace ELVALIX.DBS.Setup.Tasks
             {
                 var isDBSRunning = false;
 
-                foreach (var process in Process.GetProcesses())
+                var processes = Process.GetProcesses();
+
+                foreach (var process in processes)
                 {
                     // MainModule throws for processes that cannot be inspected, for example other
                     // users' or 64-bit processes, so those are skipped.
@@ -306,6 +308,8 @@ namespace ELVALIX.DBS.Setup.Tasks
                     {
                     }
                 }
+
+                Array.ForEach(processes, x => x.Dispose());
 
                 if (!isDBSRunning)
                 {

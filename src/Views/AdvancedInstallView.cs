@@ -58,10 +58,12 @@ namespace ELVALIX.DBS.Setup.Views
             string selectedPath = customDirectoryTextbox.Text;
 
             // The dialog opens at the folder already typed, if any.
-            FolderBrowserDialog browser = new FolderBrowserDialog { SelectedPath = selectedPath };
-            if ( browser.ShowDialog(this) == DialogResult.OK )
+            using (FolderBrowserDialog browser = new FolderBrowserDialog { SelectedPath = selectedPath })
             {
-                customDirectoryTextbox.Text = browser.SelectedPath;
+                if ( browser.ShowDialog(this) == DialogResult.OK )
+                {
+                    customDirectoryTextbox.Text = browser.SelectedPath;
+                }
             }
         }
 
