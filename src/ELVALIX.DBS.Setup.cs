@@ -628,7 +628,10 @@ namespace ELVALIX.DBS.Setup
                                     }
                             };
 
-                p.Start();
+                using (p)
+                {
+                    p.Start();
+                }
             }
 
             /// <summary>
@@ -658,10 +661,13 @@ namespace ELVALIX.DBS.Setup
                                     }
                             };
 
-                p.Start();
-                p.WaitForExit();
+                using (p)
+                {
+                    p.Start();
+                    p.WaitForExit();
 
-                return p.ExitCode;
+                    return p.ExitCode;
+                }
             }
         }
 
