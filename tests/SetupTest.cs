@@ -269,7 +269,7 @@ namespace ELVALIX.DBS.Setup.Tests
             return Poll(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != _shell && x.Visible));
         }
 
-        private T Poll<T>(Func<T> function) where T : class
+        protected T Poll<T>(Func<T> function) where T : class
         {
             for (var i = 0; i < 600; ++i)
             {

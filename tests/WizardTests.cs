@@ -80,7 +80,8 @@ namespace ELVALIX.DBS.Setup.Tests
             var licence = WaitForDialog();
             Assert.IsType<LicenseAgreementForm>(licence);
             Ui(() => { Find<Button>(licence, "closeButton").PerformClick(); return 0; });
-            Assert.False(Ui(() => licence.Visible));
+            // The modal loop hides the form once it sees the DialogResult, after the click returns.
+            Assert.Same(licence, Poll(() => licence.Visible ? null : licence));
         }
 
         [Fact]
