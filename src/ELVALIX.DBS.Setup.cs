@@ -560,22 +560,18 @@ namespace ELVALIX.DBS.Setup
                 }
             }
 
-            /// <summary>
-            /// The stream names are swapped here: targetStream reads the .deploy source, and
-            /// sourceStream writes the output.
-            /// </summary>
             public static void Decompress(string sourceFile, string targetFile)
             {
                 CreateDirectory(GetParentDirectory(targetFile));
 
-                using (var targetStream = File.Open(sourceFile, FileMode.Open, FileAccess.Read))
+                using (var sourceStream = File.Open(sourceFile, FileMode.Open, FileAccess.Read))
                 {
-                    using (var sourceStream = File.Create(targetFile))
+                    using (var targetStream = File.Create(targetFile))
                     {
-                        using (var decompressionStream = new GZipStream(targetStream,
+                        using (var decompressionStream = new GZipStream(sourceStream,
                                                                      CompressionMode.Decompress))
                         {
-                            decompressionStream.CopyTo(sourceStream);
+                            decompressionStream.CopyTo(targetStream);
                         }
                     }
                 }
