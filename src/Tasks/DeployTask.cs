@@ -249,8 +249,8 @@ namespace ELVALIX.DBS.Setup.Tasks
 
             // Example: 5 MB already done plus 1.5 MB received, out of 20 MB, shows "6.5 / 20" and
             // 33%.
-            var completedMegaBytes = (double)Math.Round((_completedBytes + e.BytesReceived) / 1024.0 / 1024.0, 1);
-            var totalMegaBytes = (double)Math.Round(_totalBytes / 1024.0 / 1024.0, 1);
+            var completedMegaBytes = Math.Round((_completedBytes + e.BytesReceived) / 1024.0 / 1024.0, 1);
+            var totalMegaBytes = Math.Round(_totalBytes / 1024.0 / 1024.0, 1);
 
             var info = string.Format(Resources.DeployTask_DownloadProgressChanged, completedMegaBytes, totalMegaBytes);
             var percent = (int)Math.Round((double)(_completedBytes + e.BytesReceived) / _totalBytes * 100.0);
