@@ -181,28 +181,27 @@ namespace ELVALIX.DBS.Setup
             /// </summary>
             public static ArgsCollection Parse(ArgsCollection args)
             {
-                var collection = args;
                 int argsCountReference;
 
                 do
                 {
-                    argsCountReference = collection.Count;
+                    argsCountReference = args.Count;
 
-                    if (collection.HasOption(MachineGlobalSetupOption))
+                    if (args.HasOption(MachineGlobalSetupOption))
                     {
                         opts.Add(SetupOption.MachineGlobal);
-                        collection = collection.SkipOption(MachineGlobalSetupOption);
+                        args = args.SkipOption(MachineGlobalSetupOption);
                     }
 
-                    if (collection.HasOption(StateLessSetupOption))
+                    if (args.HasOption(StateLessSetupOption))
                     {
                         opts.Add(SetupOption.StateLess);
-                        collection = collection.SkipOption(StateLessSetupOption);
+                        args = args.SkipOption(StateLessSetupOption);
                     }
                 }
-                while (collection.Count != argsCountReference);
+                while (args.Count != argsCountReference);
 
-                return collection;
+                return args;
             }
 
             public static bool HasOption(SetupOption opt)
