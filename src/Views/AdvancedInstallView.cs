@@ -55,10 +55,8 @@ namespace ELVALIX.DBS.Setup.Views
 
         private void browseButton_Click(object sender, EventArgs e)
         {
-            string selectedPath = customDirectoryTextbox.Text;
-
             // The dialog opens at the folder already typed, if any.
-            using (FolderBrowserDialog browser = new FolderBrowserDialog { SelectedPath = selectedPath })
+            using (FolderBrowserDialog browser = new FolderBrowserDialog { SelectedPath = customDirectoryTextbox.Text })
             {
                 if ( browser.ShowDialog(this) == DialogResult.OK )
                 {
@@ -77,15 +75,13 @@ namespace ELVALIX.DBS.Setup.Views
                 // Check if the directory is empty
                 if ( Utils.IO.GetDirectories(path).Any() || Utils.IO.GetFiles(path).Any() )
                 {
-                    string message = Resources.AdvancedInstallView_ConfirmLocation;
-
                     StringBuilder emptyWarning = new StringBuilder();
                     emptyWarning.AppendLine(Resources.AdvancedInstallView_NonEmptyDirectory);
                     emptyWarning.Append(Resources.AdvancedInstallView_ContinuePrompt);
 
                     // No is the default button, so pressing Enter does not install over existing
                     // files.
-                    if ( MessageBox.Show(this, emptyWarning.ToString(), message, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes )
+                    if ( MessageBox.Show(this, emptyWarning.ToString(), Resources.AdvancedInstallView_ConfirmLocation, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes )
                     {
                         return;
                     }
