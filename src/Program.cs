@@ -85,7 +85,7 @@ namespace ELVALIX.DBS.Setup
                 var shell = new Shell();
                 // Run is deferred until the form is shown, so the version-check message box and
                 // the first view appear over a visible window.
-                shell.Shown += (e, x) =>
+                shell.Shown += (sender, e) =>
                 {
                     shell.Run(args);
                 };

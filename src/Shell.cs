@@ -22,7 +22,7 @@ namespace ELVALIX.DBS.Setup
 
             // Clear the form's Esc and Enter bindings whenever a view leaves the panel, so a
             // removed view's buttons are not triggered by keys on the next view.
-            contentPanel.ControlRemoved += (e, x) =>
+            contentPanel.ControlRemoved += (sender, e) =>
             {
                 CancelButton = null;
                 AcceptButton = default;
